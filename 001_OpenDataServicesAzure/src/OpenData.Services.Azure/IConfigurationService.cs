@@ -1,0 +1,7 @@
+namespace OpenData.Services
+{
+    public interface IConfigurationService
+    {
+        string GetConfigValue(string key);
+    }
+}

@@ -1,0 +1,6 @@
+namespace OpenData.Front.Models
+{
+    public class DataIndexViewModel
+    {
+    }
+}
