@@ -3,7 +3,7 @@ namespace OpenData.Tools.Mvc
     using System;
     using System.Web.Mvc;
     using System.Web.Routing;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     public class UnityControllerActivator : IControllerActivator
     {

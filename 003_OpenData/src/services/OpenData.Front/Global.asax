@@ -1,0 +1,1 @@
+<%@ Application Inherits="OpenData.Front.Bootstrapper.ApplicationBootstrapper" Language="C#" %>
