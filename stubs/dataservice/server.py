@@ -27,7 +27,7 @@ def table(container, name):
     stamp = datetime.fromtimestamp(os.path.getmtime(DATA_FILE), timezone.utc).strftime('%Y-%m-%dT%H:%M:%SZ')
     if not container:
         return keyed('endpoints', [{k: v for k, v in c.items() if k != 'sets'} for c in data], stamp) if name == 'AvailableEndpoints' else None
-    sets = next((c['sets'] for c in data if c['alias'] == container), None)
+    sets = next((c.get('sets') for c in data if c['alias'] == container), None)
     if sets is None:
         return None
     if name == 'TableMetadata':
@@ -61,16 +61,16 @@ def properties(row):
 
 def render(rows, fmt, url):
     if fmt == 'kml':
-        marks = ''.join('<Placemark><name>%s</name><Point><coordinates>%s,%s</coordinates></Point></Placemark>'
+        marks = '\n'.join('<Placemark><name>%s</name><Point><coordinates>%s,%s</coordinates></Point></Placemark>'
                         % (escape(str(r.get('name', r['RowKey']))), r['longitude'], r['latitude']) for r in rows if 'latitude' in r)
         return 'application/vnd.google-earth.kml+xml', '<kml xmlns="http://www.opengis.net/kml/2.2"><Document>%s</Document></kml>' % marks
     if fmt == 'rdf':
-        items = ''.join('<rdf:Description rdf:about=%s>%s</rdf:Description>' % (quoteattr(url + '/' + r['RowKey']), properties(r))
+        items = '\n'.join('<rdf:Description rdf:about=%s>%s</rdf:Description>' % (quoteattr(url + '/' + r['RowKey']), properties(r))
                         for r in rows)
         return 'application/rdf+xml', ('<rdf:RDF xmlns:rdf="http://www.w3.org/1999/02/22-rdf-syntax-ns#" xmlns:d=%s>%s</rdf:RDF>'
                                        % (quoteattr(url + '#'), items))
     if fmt == 'json':
-        return 'application/json', json.dumps(rows)
+        return 'application/json', json.dumps(rows, indent=1)
     return 'application/atom+xml', ATOM % ''.join('<entry><content type="application/xml"><m:properties>%s</m:properties></content></entry>'
                                                   % properties(r) for r in rows)
 

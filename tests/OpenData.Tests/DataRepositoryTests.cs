@@ -24,12 +24,13 @@ namespace OpenData.Tests
             var containers = Load<List<Container>>((done, failed) =>
                 _repository.LoadContainersAsync(BaseUrl, string.Empty, done, failed));
 
-            Assert.Equal(new[] { "city", "transport" }, containers.Select(c => c.ContainerName));
+            Assert.Equal(new[] { "city", "transport", "archive" }, containers.Select(c => c.ContainerName));
             var parks = _repository.GetEntitySetSummary("city", "Parks");
             Assert.Equal("City parks", parks.EntitySetName);
             Assert.Equal(new DateTime(2011, 3, 15), parks.ReleaseDate);
             Assert.Equal(BaseUrl + "city/Parks", parks.DataServiceUrl);
             Assert.Null(_repository.GetEntitySetSummary("transport", "Stations").ExpiredDate);
+            Assert.Null(_repository.GetEntitySetSummary("archive", "Parks"));
         }
 
         [Fact]

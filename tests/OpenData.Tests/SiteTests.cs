@@ -32,7 +32,7 @@ namespace OpenData.Tests
         public void DetailShowsTheSummaryAndAnUnknownSetIsNotFound()
         {
             var body = Get("/Data/EntitySetDetail/city/Parks").Body;
-            Assert.Contains("city.<br />More at <a href=\"http://example.org/parks\" target=\"_blank\">", body);
+            Assert.Contains("parks &amp; gardens of the city.<br />More at <a href=\"http://example.org/parks\" target=\"_blank\">http://example.org/parks</a> (map: <a href=\"http://example.org/parks/map\" target=\"_blank\">http://example.org/parks/map</a>)", body);
             Assert.Contains("http://127.0.0.1:18081/v1/city/Parks", body);
             Assert.Equal(HttpStatusCode.NotFound, Get("/Data/EntitySetDetail/city/Unknown").Status);
         }

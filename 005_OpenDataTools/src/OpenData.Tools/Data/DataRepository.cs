@@ -13,7 +13,7 @@ namespace OpenData.Tools.Data
 
     public class DataRepository
     {
-        private static readonly List<Container> Containers = new List<Container>();
+        private static List<Container> Containers = new List<Container>();
         private static DateTime _containerLastRefreshTime = DateTime.MinValue;
         private static readonly object SyncContainers = new object();
         private readonly IConfigurationService _configurationService;
@@ -122,10 +122,10 @@ namespace OpenData.Tools.Data
 
                             var provider = new StorageProvider(baseServiceUrl, dtdPath);
                             var result = provider.GetData(string.Empty, "AvailableEndpoints", string.Empty, 1000, string.Empty, string.Empty);
-                            Containers.Clear();
+                            var containers = new List<Container>();
                             if (result != null)
                             {
-                                Containers.AddRange(from e in result.Elements("properties") select new Container
+                                containers.AddRange(from e in result.Elements("properties") select new Container
                                     {
                                         ContainerName = e.Element("alias").Value, 
                                         Description = e.Element("description") == null ? string.Empty : e.Element("description").Value, 
@@ -133,19 +133,20 @@ namespace OpenData.Tools.Data
                                     });
                             }
 
-                            if (!Containers.Any())
+                            if (!containers.Any())
                             {
+                                Containers = containers;
                                 callback(Containers);
                                 return;
                             }
 
                             var baseDataServiceUrl = _configurationService.GetConfigValue("BaseDataServiceUrl");
-                            foreach (var container in Containers)
+                            foreach (var container in containers)
                             {
                                 var data = provider.GetData(container.ContainerName, "TableMetadata", string.Empty, 1000, string.Empty, string.Empty);
 
                                 container.EntitySets = (from element 
-                                                        in data.Elements("properties") 
+                                                        in data == null ? Enumerable.Empty<XElement>() : data.Elements("properties") 
                                                         select new EntitySetSummary
                                                                 {
                                                                     EntitySetName = element.TryGetElementValue("name"), 
@@ -165,6 +166,7 @@ namespace OpenData.Tools.Data
                                                                 }).ToList();
                             }
 
+                            Containers = containers;
                             callback(Containers);
                             _containerLastRefreshTime = DateTime.Now;
                         }
@@ -222,7 +224,7 @@ namespace OpenData.Tools.Data
 
                         using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
                         {
-                            var result = reader.ReadLine();
+                            var result = reader.ReadToEnd();
                             callback(result);
                         }
                     }
@@ -245,7 +247,7 @@ namespace OpenData.Tools.Data
 
                         using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
                         {
-                            var result = reader.ReadLine();
+                            var result = reader.ReadToEnd();
                             callback(result);
                         }
                     }
@@ -268,7 +270,7 @@ namespace OpenData.Tools.Data
 
                         using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
                         {
-                            var result = reader.ReadLine();
+                            var result = reader.ReadToEnd();
                             callback(result);
                         }
                     }

@@ -1,12 +1,13 @@
 namespace System.Web.Mvc.Html
 {
+    using System.Linq;
     using System.Text.RegularExpressions;
 
     public static class HtmlHelperExtensions
     {
         public static MvcHtmlString Nl2Br(this HtmlHelper helper, string content)
         {
-            return new MvcHtmlString(content.Replace("\r\n", "<br />").Replace("\n", "<br />"));
+            return new MvcHtmlString(helper.Encode(content).Replace("\r\n", "<br />").Replace("\n", "<br />"));
         }
 
         public static string TransformHyperLink(this HtmlHelper helper, string content)
@@ -15,9 +16,9 @@ namespace System.Web.Mvc.Html
             if (regex.IsMatch(content))
             {
                 var matches = regex.Matches(content);
-                foreach (Match match in matches)
+                foreach (Match match in matches.Cast<Match>().Reverse())
                 {
-                    content = content.Replace(match.Groups[0].Value, string.Format(@"<a href=""{0}"" target=""_blank"">{0}</a>", match.Groups[0]));
+                    content = content.Remove(match.Index, match.Length).Insert(match.Index, string.Format(@"<a href=""{0}"" target=""_blank"">{0}</a>", match.Groups[0]));
                 }
             }
 
