@@ -2,7 +2,7 @@
 # Builds the site and serves it at http://127.0.0.1:18080/ with the data-service stand-in; stops them on exit.
 set -e
 cd "$(dirname "$0")"
-web=$PWD/003_OpenData/src/services/OpenData.Front
+web=$PWD/src/OpenData.Front
 dotnet build "$web/OpenData.Front.csproj" -nologo -v q
 run=$(mktemp -d)
 trap 'kill $(jobs -p) 2>/dev/null; wait; rm -rf "$run"' EXIT

@@ -9,7 +9,7 @@ for i in $(seq 180); do
     kill -0 $site || exit 1
     sleep 1
 done
-ROLE_CONFIGURATION=$PWD/003_OpenData/src/services/OpenData.Front/ServiceConfiguration.cscfg dotnet test tests/OpenData.Tests --no-build
+ROLE_CONFIGURATION=$PWD/src/OpenData.Front/ServiceConfiguration.cscfg dotnet test tests/OpenData.Tests --no-build
 status=$?
 kill $site
 wait $site
