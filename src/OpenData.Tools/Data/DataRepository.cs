@@ -46,15 +46,15 @@ namespace OpenData.Tools.Data
                         properties.Elements("entitykind").Remove();
 
                         var descriptors = metadataXml.Elements("properties").First().Elements();
-                        foreach (var dataRow in descriptors)
+                        foreach (var descriptor in descriptors)
                         {
-                            if (dataRow.Name == "entityid")
+                            if (descriptor.Name == "entityid")
                             {
-                                entitySet.DataTable.Columns.Add(dataRow.Name.ToString(), Type.GetType("System.Guid"));
+                                entitySet.DataTable.Columns.Add(descriptor.Name.ToString(), Type.GetType("System.Guid"));
                             }
                             else
                             {
-                                entitySet.DataTable.Columns.Add(dataRow.Name.ToString(), Type.GetType(dataRow.Value));
+                                entitySet.DataTable.Columns.Add(descriptor.Name.ToString(), Type.GetType(descriptor.Value));
                             }
                         }
 
