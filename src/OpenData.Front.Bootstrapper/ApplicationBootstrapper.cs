@@ -25,7 +25,6 @@ namespace OpenData.Front.Bootstrapper
                 if (!string.IsNullOrEmpty(strLangFirst) && strLangFirst.Equals("fr-fr", StringComparison.InvariantCultureIgnoreCase))
                 {
                     Thread.CurrentThread.CurrentUICulture = Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(strLangFirst);
-                    Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(strLangFirst);;
                 }
                 else
                 {
