@@ -13,14 +13,12 @@ namespace website_mvc.Code
 
         public static string GetConnectionString(string name)
         {
-            var s = inCloud? RoleEnvironment.GetConfigurationSettingValue(name) : ConfigurationManager.ConnectionStrings[name].ConnectionString;
-            return s;
+            return inCloud ? RoleEnvironment.GetConfigurationSettingValue(name) : ConfigurationManager.ConnectionStrings[name].ConnectionString;
         }
 
         public static string GetConfigSetting(string name)
         {
-            var s = inCloud ? RoleEnvironment.GetConfigurationSettingValue(name) : ConfigurationManager.AppSettings[name];
-            return s;
+            return inCloud ? RoleEnvironment.GetConfigurationSettingValue(name) : ConfigurationManager.AppSettings[name];
         }
     }
 }
